@@ -1,0 +1,9 @@
+namespace AirTTLB1Updater
+{
+    public interface IFirmwareUpdater
+    {
+        void SetStartupState();
+        void DetectTheDevice();
+        void StartFirmwareUpdate();
+    }
+}
