@@ -40,7 +40,7 @@ namespace AirTTLB1Updater
         private static string ExtractHexfiles(string resource)
         {
             var outputPath = Path.Combine(Path.GetTempPath(), "hexfile.hex");
-            Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource);
+            using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource))
             if (s != null)
             {
                 var b = new byte[s.Length];

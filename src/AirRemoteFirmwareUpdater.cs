@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
@@ -180,7 +181,7 @@ namespace AirTTLB1Updater
         {
             SetStartupState();
             DetectTheDevice();
-            _restartTimer.Enabled = false;
+            _restartTimer.Dispose();
         }
 
 
@@ -196,7 +197,7 @@ namespace AirTTLB1Updater
             }
             else
             {
-                _timer.Enabled = false;
+                _timer.Dispose();
                 _timer = null;
                 ProgressBarState = 0;
                 _updateProcedure.ResetTheDevice();
@@ -258,11 +259,12 @@ namespace AirTTLB1Updater
         }
         private bool Connect()
         {
-            _updateProcedure.CurrentArgList.Clear();
-            _updateProcedure.CurrentArgList.Add(" ");
-            _updateProcedure.CurrentArgList.Add(DevId.ToString(CultureInfo.InvariantCulture));
-            _updateProcedure.CurrentArgList.Add(" connect ");
-            var processes = _updateProcedure.CppExecutable.ArgumentBuilder(_updateProcedure.CurrentArgList);
+            // Its own list: the unplug watch calls this while the update builds its commands.
+            var argList = new List<string>();
+            argList.Add(" ");
+            argList.Add(DevId.ToString(CultureInfo.InvariantCulture));
+            argList.Add(" connect ");
+            var processes = _updateProcedure.CppExecutable.ArgumentBuilder(argList);
             return _updateProcedure.CppExecutable.RunExe(processes) == 0 ? true : false;
         }
         private bool _isUnplugged;
@@ -315,7 +317,7 @@ namespace AirTTLB1Updater
 
             if (propertyName != "State") return;
 
-            if ((State == StateOfUpdate.Start || State == StateOfUpdate.DeviceFound || State == StateOfUpdate.Finished))
+            if ((State != StateOfUpdate.Erasing && State != StateOfUpdate.Loading && State != StateOfUpdate.Verifying))
                 UpdateInProgress = false;
             else
                 UpdateInProgress = true;
@@ -337,7 +339,7 @@ namespace AirTTLB1Updater
                     StopTimer = false;
                     break;
                 case StateOfUpdate.Finished:
-                    _timer.Enabled = false;
+                    _timer.Dispose();
                     _timer = null;
                     ProgressBarState = 0;
                     break;
@@ -385,17 +387,17 @@ namespace AirTTLB1Updater
         public bool CheckRegistry()
         {
             var ret = false;
-            var usbRootKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB");
+            using (var usbRootKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB"))
             if (usbRootKey != null)
             {
                 foreach (var subKeyName in usbRootKey.GetSubKeyNames())
                 {
-                    var key = usbRootKey.OpenSubKey(subKeyName);
+                    using (var key = usbRootKey.OpenSubKey(subKeyName))
                     if ((key != null) && (key.ToString().Contains("VID_28B3")))
                     {
                         foreach (var sk in key.GetSubKeyNames())
                         {
-                            var vidPidKey = key.OpenSubKey(sk);
+                            using (var vidPidKey = key.OpenSubKey(sk))
                             if (vidPidKey != null)
                             {
                                 foreach (var keyNames in vidPidKey.GetSubKeyNames())
@@ -403,7 +405,7 @@ namespace AirTTLB1Updater
                                     if (keyNames.Contains("Device Parameters"))
                                     {
                                         // Found
-                                        var fDKey = vidPidKey.OpenSubKey(keyNames, true);
+                                        using (var fDKey = vidPidKey.OpenSubKey(keyNames, true))
                                         // WriteableKey
                                         if (fDKey != null)
                                         {

@@ -18,7 +18,7 @@ namespace AirTTLB1Updater
             Assembly currentAssembly = Assembly.GetExecutingAssembly();
             // Single throws unless exactly one embedded resource name ends with ".exe".
             string name = currentAssembly.GetManifestResourceNames().Single(s => s.EndsWith(".exe"));
-            Stream stream = currentAssembly.GetManifestResourceStream(name);
+            using (Stream stream = currentAssembly.GetManifestResourceStream(name))
             if (stream != null)
             {
                 var bytes = new byte[(int)stream.Length];
@@ -30,17 +30,19 @@ namespace AirTTLB1Updater
         public int RunExe(ProcessStartInfo processInfo)
         {
             ProcessStartInfo startInfo = processInfo;
-            var process = new Process { StartInfo = startInfo };
-            try { process.Start(); }
-            catch (Exception)
+            using (var process = new Process { StartInfo = startInfo })
             {
-                // A start failure reports -1, which callers treat as nonzero, the same as a
-                // failing run.
-                return -1;
+                try { process.Start(); }
+                catch (Exception)
+                {
+                    // A start failure reports -1, which callers treat as nonzero, the same as a
+                    // failing run.
+                    return -1;
+                }
+                // Blocks the calling thread until the helper exits.
+                process.WaitForExit();
+                return process.ExitCode;
             }
-            // Blocks the calling thread until the helper exits.
-            process.WaitForExit();
-            return process.ExitCode;
         }
 
         public ProcessStartInfo ArgumentBuilder(List<string> argList )

@@ -59,15 +59,21 @@ namespace AirTTLB1Updater.Tests
         }
 
         [Fact]
-        public void UnplugDuringUpdateEndsInUnknownError()
+        public void UnplugDuringUpdateEndsInUnknownErrorAndTheUpdateCanBeRetried()
         {
             DetectPluggedDevice();
             _updater.StartFirmwareUpdate();
-            Device.WaitFor(() => _updater.State == StateOfUpdate.Erasing);
+            Device.WaitFor(() => _updater.State == StateOfUpdate.Erasing && Device.Busy);
 
             Device.Unplug();
             Device.WaitFor(() => _updater.ErrorOccured && _updater.ProgressBarState == 0);
             Assert.Equal(StateOfUpdate.UnknownError, _updater.State);
+
+            // Plugged back in once the reset after the error is over.
+            Thread.Sleep(1000);
+            Device.Plug();
+            _updater.StartFirmwareUpdate();
+            Device.WaitFor(() => _updater.State == StateOfUpdate.Finished);
         }
 
         [Fact]

@@ -18,6 +18,12 @@ namespace AirTTLB1Updater.Tests
             get { return Path.Combine(Folder, "memory"); }
         }
 
+        // Present while the helper works on the device.
+        public static bool Busy
+        {
+            get { return File.Exists(Path.Combine(Folder, "busy")); }
+        }
+
         public static void Plug()
         {
             Directory.CreateDirectory(Folder);

@@ -21,7 +21,7 @@ namespace AirTTLB1Updater.Tests
                 Device.WaitFor(() => status.Text == "DeviceFound");
 
                 ((Button)window.Controls.Find("Update", true)[0]).PerformClick();
-                Device.WaitFor(() => status.Text == "Erasing");
+                Device.WaitFor(() => status.Text == "Erasing" && Device.Busy);
                 Device.Unplug();
                 Device.WaitFor(() => status.Text == AirRemoteResources.UnknownError);
             }
