@@ -18,7 +18,7 @@ namespace AirTTLB1Updater.Tests
             get { return Path.Combine(Folder, "memory"); }
         }
 
-        // Present while the helper works on the device.
+        // True while the helper works on the device: it keeps a "busy" file there meanwhile.
         public static bool Busy
         {
             get { return File.Exists(Path.Combine(Folder, "busy")); }
