@@ -177,7 +177,7 @@ namespace AirTTLB1Updater
 
         }
 
-        void bgWorker_RunWorkerTimerRestart(Object source, ElapsedEventArgs e)
+        void restartTimer_Elapsed(Object source, ElapsedEventArgs e)
         {
             SetStartupState();
             DetectTheDevice();
@@ -192,7 +192,7 @@ namespace AirTTLB1Updater
             {
                 State = StateOfUpdate.Finished;
                 _restartTimer = new Timer(10000d); //10000ms = 10 s
-                _restartTimer.Elapsed += bgWorker_RunWorkerTimerRestart;
+                _restartTimer.Elapsed += restartTimer_Elapsed;
                 _restartTimer.Enabled = true;
             }
             else
@@ -251,8 +251,8 @@ namespace AirTTLB1Updater
                 _updateProcedure.CurrentArgList.Add(_deviceIdCandidate.ToString(CultureInfo.InvariantCulture));
                 _updateProcedure.CurrentArgList.Add(" connect ");
 
-                var processes = _updateProcedure.CppExecutable.ArgumentBuilder(_updateProcedure.CurrentArgList);
-                if (_updateProcedure.CppExecutable.RunExe(processes) == 0)
+                var processInfo = _updateProcedure.CppExecutable.ArgumentBuilder(_updateProcedure.CurrentArgList);
+                if (_updateProcedure.CppExecutable.RunExe(processInfo) == 0)
                     isOperationFailed = false;
             } while (isOperationFailed);
 
@@ -264,26 +264,26 @@ namespace AirTTLB1Updater
             argList.Add(" ");
             argList.Add(DevId.ToString(CultureInfo.InvariantCulture));
             argList.Add(" connect ");
-            var processes = _updateProcedure.CppExecutable.ArgumentBuilder(argList);
-            return _updateProcedure.CppExecutable.RunExe(processes) == 0 ? true : false;
+            var processInfo = _updateProcedure.CppExecutable.ArgumentBuilder(argList);
+            return _updateProcedure.CppExecutable.RunExe(processInfo) == 0 ? true : false;
         }
         private bool _isUnplugged;
-        BackgroundWorker _notUnpugged;
+        BackgroundWorker _notUnplugged;
 
         public void CheckIfNotUnplugged()
         {
-            if (_notUnpugged == null)
+            if (_notUnplugged == null)
             {
-                _notUnpugged = new BackgroundWorker();
-                _notUnpugged.DoWork += notUnpugged_DoWork;
-                _notUnpugged.RunWorkerCompleted += notUnpugged_RunWorkerCompleted;
-                _notUnpugged.WorkerReportsProgress = true;
-                _notUnpugged.WorkerSupportsCancellation = true;
+                _notUnplugged = new BackgroundWorker();
+                _notUnplugged.DoWork += notUnplugged_DoWork;
+                _notUnplugged.RunWorkerCompleted += notUnplugged_RunWorkerCompleted;
+                _notUnplugged.WorkerReportsProgress = true;
+                _notUnplugged.WorkerSupportsCancellation = true;
             }
-            _notUnpugged.RunWorkerAsync();
+            _notUnplugged.RunWorkerAsync();
         }
 
-        private void notUnpugged_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void notUnplugged_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (!UpdateInProgress && !_wereRegistryChanged)
             {
@@ -291,7 +291,7 @@ namespace AirTTLB1Updater
                 DetectTheDevice();
             }
         }
-        private void notUnpugged_DoWork(object sender, DoWorkEventArgs e)
+        private void notUnplugged_DoWork(object sender, DoWorkEventArgs e)
         {
             do
             {
@@ -400,19 +400,19 @@ namespace AirTTLB1Updater
                             using (var vidPidKey = key.OpenSubKey(sk))
                             if (vidPidKey != null)
                             {
-                                foreach (var keyNames in vidPidKey.GetSubKeyNames())
+                                foreach (var keyName in vidPidKey.GetSubKeyNames())
                                 {
-                                    if (keyNames.Contains("Device Parameters"))
+                                    if (keyName.Contains("Device Parameters"))
                                     {
                                         // Found
-                                        using (var fDKey = vidPidKey.OpenSubKey(keyNames, true))
+                                        using (var deviceParametersKey = vidPidKey.OpenSubKey(keyName, true))
                                         // WriteableKey
-                                        if (fDKey != null)
+                                        if (deviceParametersKey != null)
                                         {
-                                            var poolValue = fDKey.GetValue("EnhancedPowerManagementEnabled");
-                                            if (poolValue != null && (int)poolValue != 0)
+                                            var powerManagementValue = deviceParametersKey.GetValue("EnhancedPowerManagementEnabled");
+                                            if (powerManagementValue != null && (int)powerManagementValue != 0)
                                             {
-                                                fDKey.SetValue("EnhancedPowerManagementEnabled", 0,
+                                                deviceParametersKey.SetValue("EnhancedPowerManagementEnabled", 0,
                                                     RegistryValueKind.DWord);
                                                 ret = true;
                                             }
