@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using AirTTLB1Updater;
 
 namespace AirTTLB1Updater
 {
@@ -95,7 +94,7 @@ namespace AirTTLB1Updater
             CurrentArgList.Add("\"");
 
             CurrentProcessArgs = CppExecutable.ArgumentBuilder(CurrentArgList);
-            return (CppExecutable.RunExe(CurrentProcessArgs));
+            return CppExecutable.RunExe(CurrentProcessArgs);
         }
 
         public int ResetTheDevice()

@@ -139,9 +139,7 @@ namespace AirTTLB1Updater
 
         void bgWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            int result;
-
-            result = _updateProcedure.EraseFirmware();
+            var result = _updateProcedure.EraseFirmware();
             if (SetErrorState(result))
             {
                 _updateBgWorker.CancelAsync();
@@ -228,7 +226,7 @@ namespace AirTTLB1Updater
         {
             DevId = _deviceIdCandidate;
             ModifyRegistry(CheckRegistry());
-            if (_areRegistryChangesImplemented == true)
+            if (_areRegistryChangesImplemented)
             {
                 ErrorOccured = false;
                 Hexfile = _updateProcedure.FindFileForDevice();
@@ -265,7 +263,7 @@ namespace AirTTLB1Updater
             argList.Add(DevId.ToString(CultureInfo.InvariantCulture));
             argList.Add(" connect ");
             var processInfo = _updateProcedure.CppExecutable.ArgumentBuilder(argList);
-            return _updateProcedure.CppExecutable.RunExe(processInfo) == 0 ? true : false;
+            return _updateProcedure.CppExecutable.RunExe(processInfo) == 0;
         }
         private bool _isUnplugged;
         BackgroundWorker _notUnplugged;
@@ -317,7 +315,7 @@ namespace AirTTLB1Updater
 
             if (propertyName != "State") return;
 
-            if ((State != StateOfUpdate.Erasing && State != StateOfUpdate.Loading && State != StateOfUpdate.Verifying))
+            if (State != StateOfUpdate.Erasing && State != StateOfUpdate.Loading && State != StateOfUpdate.Verifying)
                 UpdateInProgress = false;
             else
                 UpdateInProgress = true;

@@ -21,16 +21,15 @@ namespace AirTTLB1Updater
             using (Stream stream = currentAssembly.GetManifestResourceStream(name))
             if (stream != null)
             {
-                var bytes = new byte[(int)stream.Length];
+                var bytes = new byte[stream.Length];
                 stream.Read(bytes, 0, bytes.Length);
-                File.WriteAllBytes(Path.Combine(Path.GetTempPath(), ("AirTTLB1Updater.exe")), bytes);
+                File.WriteAllBytes(Path.Combine(Path.GetTempPath(), "AirTTLB1Updater.exe"), bytes);
             }
         }
 
         public int RunExe(ProcessStartInfo processInfo)
         {
-            ProcessStartInfo startInfo = processInfo;
-            using (var process = new Process { StartInfo = startInfo })
+            using (var process = new Process { StartInfo = processInfo })
             {
                 try { process.Start(); }
                 catch (Exception)
@@ -53,13 +52,13 @@ namespace AirTTLB1Updater
 
             var processInfo = new ProcessStartInfo
             {
-                FileName = Path.Combine(Path.GetTempPath(), ("AirTTLB1Updater.exe")),
+                FileName = Path.Combine(Path.GetTempPath(), "AirTTLB1Updater.exe"),
                 CreateNoWindow = true,
                 UseShellExecute = false,
                 WindowStyle = ProcessWindowStyle.Hidden,
                 Arguments = args
             };
-            return (processInfo);
+            return processInfo;
         }
     }
 }
